@@ -1,0 +1,6 @@
+namespace BRIRIREX.HealthMonitor.Logs;
+
+internal class BackgroundLogData
+{
+
+}

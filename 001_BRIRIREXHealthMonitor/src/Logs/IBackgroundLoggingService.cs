@@ -1,0 +1,11 @@
+using System;
+using BRIRIREX.BackgroundLogging;
+
+namespace BRIRIREX.HealthMonitor.Logs;
+
+public interface IBackgroundLoggingService
+{
+    LogDataDefinition[] LogDataDefinitions { get; }
+
+    event EventHandler<LogDataFrame>? FrameLoggedUnsafe;
+}
