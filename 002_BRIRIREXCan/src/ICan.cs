@@ -2,8 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace BRIRIREX.Can;
 
-[ExcludeFromCodeCoverage]
-
 public interface ICan:IDisposable 
 {
     /// <summary>

@@ -87,6 +87,29 @@ public class LogicalSdo : RawSdo
     }
 
     /// <summary>
+    /// Stores the value in Data in the byte order GetData reads, and sets DataLength to its size.
+    /// </summary>
+    public void SetData(byte value) => SetBytes([value]);
+    public void SetData(sbyte value) => SetBytes([unchecked((byte)value)]);
+    public void SetData(ushort value) => SetBytes(BitConverter.GetBytes(value));
+    public void SetData(short value) => SetBytes(BitConverter.GetBytes(value));
+    public void SetData(uint value) => SetBytes(BitConverter.GetBytes(value));
+    public void SetData(int value) => SetBytes(BitConverter.GetBytes(value));
+    public void SetData(ulong value) => SetBytes(BitConverter.GetBytes(value));
+    public void SetData(long value) => SetBytes(BitConverter.GetBytes(value));
+    public void SetData(float value) => SetBytes(BitConverter.GetBytes(value));
+    public void SetData(double value) => SetBytes(BitConverter.GetBytes(value));
+    public void SetData(string value) => SetBytes(Encoding.UTF8.GetBytes(value));
+    public void SetData(byte[] value) => SetBytes(value);
+
+    private void SetBytes(byte[] bytes)
+    {
+        Array.Clear(Data);
+        Array.Copy(bytes, Data, bytes.Length);
+        DataLength = (ushort)bytes.Length;
+    }
+
+    /// <summary>
     /// The whole buffer is decoded and then cut at the first NUL, so "AB" followed by zero bytes
     /// gives "AB".
     /// </summary>

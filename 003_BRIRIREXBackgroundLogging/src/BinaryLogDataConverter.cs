@@ -544,13 +544,13 @@ public class BinaryLogDataConverter
             frame.Values.Add(dataItem);
         }
 
-        // A successful parse reports zero for ByteOffset and ByteLength.
+        // A successful parse reports zero for FileOffset and FrameIndex.
         return new BinaryLogFrameReadResult(
             frame,
             header,
             headerError,
-            ByteOffset: 0,
-            ByteLength: 0);
+            FileOffset: 0,
+            FrameIndex: 0);
     }
 
 
