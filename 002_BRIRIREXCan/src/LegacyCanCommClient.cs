@@ -392,6 +392,10 @@ public sealed class LegacyCanCommClient : ICan
         {
             // Socket was closed (explicitly or by the host).
         }
+        catch (Exception ex) when (ex is ObjectDisposedException or NullReferenceException)
+        {
+            // ReleaseConnection disposed or cleared the reader while this thread was reading.
+        }
         finally
         {
             // This wakes any waiting sender with Faulted set, so it fails at once instead of

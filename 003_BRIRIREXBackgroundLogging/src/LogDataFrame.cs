@@ -5,7 +5,10 @@ namespace BRIRIREX.BackgroundLogging;
 /// </summary>
 public class LogDataFrame
 {
-    public DateTime TimeStamp { get; set; }
+    /// <summary>
+    /// The time the frame was created, unless set otherwise.
+    /// </summary>
+    public DateTime TimeStamp { get; set; } = DateTime.Now;
 
     public List<LogDataItem> Values { get; } = new();
 }

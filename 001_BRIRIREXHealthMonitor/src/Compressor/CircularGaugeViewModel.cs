@@ -12,7 +12,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
             new() 
             {
                 Range = CircularGaugeRange.FromOperatingRange(
-                    new Core.Models.OperatingRange()
+                    new OperatingRange()
                     {
                         Minimum = 0,
                         Maximum = 100,

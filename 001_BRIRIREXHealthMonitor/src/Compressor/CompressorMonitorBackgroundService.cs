@@ -53,7 +53,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
                 lock (_compressorStatusLock)
                 {
                     _compressorStatus = value;
-                    d = new CompressorStatusSnapshot(value);
+                    d = value with { };
                 }
                 // Handlers run synchronously on the polling thread. The next delay starts only
                 // after every handler has returned.
@@ -190,21 +190,21 @@ namespace BRIRIREX.HealthMonitor.Compressor
             var errorString = (await ReadSdo(_sdos.SumitomoSdos.ErrorStringSdo, stoppingToken)).GetData<string>();
 
             return new SumitomoF70StatusSnapshot(
-                CommunicationError: false,
-                CompressorType: compressorType,
-                Status: status,
-                ErrorCode: errorCode,
-                SecondStageTemperatureC: secondStageTemp,
-                Temperature1RawValue: temp1,
-                Temperature2RawValue: temp2,
-                Temperature3RawValue: temp3,
-                Temperature4RawValue: temp4,
-                Pressure1RawValue: pressure1,
-                Pressure2RawValue: pressure2,
-                StatusValue: sumitomoStatus,
-                Version: version,
-                ElapsedHours: hours,
-                ErrorString: errorString
+                communicationError: false,
+                compressorType: compressorType,
+                status: status,
+                errorCode: errorCode,
+                secondStageTemp: secondStageTemp,
+                temperature1: temp1,
+                temperature2: temp2,
+                temperature3: temp3,
+                temperature4: temp4,
+                pressure1: pressure1,
+                pressure2: pressure2,
+                sumitomoStatus: sumitomoStatus,
+                version: version,
+                hours: hours,
+                errorString: errorString
             );
         }
 
@@ -242,28 +242,28 @@ namespace BRIRIREX.HealthMonitor.Compressor
             var errorString = (await ReadSdo(_sdos.CryomechRtuSdos.ErrorStringSdo, stoppingToken)).GetData<string>();
 
             return new CryomechRtuStatusSnapshot(
-                CommunicationError: false,
-                CompressorType: 3,
-                Status: status,
-                ErrorCode: errorCode,
-                SecondStageTemperatureC: secondStageTemp,
-                EnableDisableValue: enableDisable,
-                OperatingStateValue: operatingState,
-                CompressorRunningValue: compressorRunning,
-                WarningStateValue: warningState,
-                AlarmStateValue: alarmState,
-                CoolantInTempC: coolantInTemp,
-                CoolantOutTempC: coolantOutTemp,
-                OilTempC: oilTemp,
-                HeliumTempC: heliumTemp,
-                LowPressureValue: lowPressure,
-                LowPressureAverageValue: lowPressureAverage,
-                HighPressureValue: highPressure,
-                HighPressureAverageValue: highPressureAverage,
-                DeltaPressureAverageValue: deltaPressureAverage,
-                MotorCurrentValue: motorCurrent,
-                ElapsedHours: hours,
-                ErrorString: errorString
+                communicationError: false,
+                compressorType: 3,
+                status: status,
+                errorCode: errorCode,
+                secondStageTemp: secondStageTemp,
+                enableDisable: enableDisable,
+                operatingState: operatingState,
+                compressorRunning: compressorRunning,
+                warningState: warningState,
+                alarmState: alarmState,
+                coolantInTemp: coolantInTemp,
+                coolantOutTemp: coolantOutTemp,
+                oilTemp: oilTemp,
+                heliumTemp: heliumTemp,
+                lowPressure: lowPressure,
+                lowPressureAverage: lowPressureAverage,
+                highPressure: highPressure,
+                highPressureAverage: highPressureAverage,
+                deltaPressureAverage: deltaPressureAverage,
+                motorCurrent: motorCurrent,
+                hours: hours,
+                errorString: errorString
             );
         }
 

@@ -44,9 +44,9 @@ namespace BRIRIREX.HealthMonitor.Compressor
 
         // COMMON SDOs
 
-        public SdoDefinition CompressorStatusSdo { get; set; } = new SdoDefinition("Compressor Status", 0x05, "0x6600", "0x02", SdoAccessType.ReadOnly, SdoDataType.Byte); // uint8
-        public SdoDefinition CompressorErrorCodeSdo { get; set; } = new SdoDefinition("Compressor Error Code", 0x05, "0x6600", "0x03", SdoAccessType.ReadOnly, SdoDataType.UInt16); // uint16
-        public SdoDefinition CompressorTypeSdo { get; set; } = new SdoDefinition("Compressor Type", 0x05, "0x6600", "0x04", SdoAccessType.ReadWrite, SdoDataType.UInt32); // uint32
+        public SdoDefinition CompressorStatusSdo { get; set; } = new SdoDefinition("Compressor Status", 0x05, "0x6600", "0x02", SdoAccessType.ReadOnly, SdoDataType.Signed8); // int8
+        public SdoDefinition CompressorErrorCodeSdo { get; set; } = new SdoDefinition("Compressor Error Code", 0x05, "0x6600", "0x03", SdoAccessType.ReadOnly, SdoDataType.Unsigned16); // uint16
+        public SdoDefinition CompressorTypeSdo { get; set; } = new SdoDefinition("Compressor Type", 0x05, "0x6600", "0x04", SdoAccessType.ReadWrite, SdoDataType.Unsigned8); // uint8
         public SdoDefinition SecondStageTempSdo { get; set; } = new SdoDefinition("Second Stage Temp", 0x05, "0x6051", "0x06", SdoAccessType.ReadWrite, SdoDataType.Float32); // float32
 
         public SumitomoSdoDefinitions SumitomoSdos { get; set; } = new SumitomoSdoDefinitions();

@@ -124,16 +124,15 @@ namespace BRIRIREX.HealthMonitor.Logs
                 // the log definition id must match that of the SDO being mapped to it
                 var valid = (logDef.DataType, rawSdo.DataType) switch
                 {
-                    (LogDataDefinitionType.Bool,   SdoDataType.Bool) => true,
-                    (LogDataDefinitionType.I8,     SdoDataType.I8)   => true,
-                    (LogDataDefinitionType.I16,    SdoDataType.I16)  => true,
-                    (LogDataDefinitionType.I32,    SdoDataType.I32)  => true,
-                    (LogDataDefinitionType.I64,    SdoDataType.I64)  => true,
-                    (LogDataDefinitionType.U8,     SdoDataType.U8)   => true,
-                    (LogDataDefinitionType.U16,    SdoDataType.U16)  => true,
-                    (LogDataDefinitionType.U32,    SdoDataType.U32)  => true,
-                    (LogDataDefinitionType.U64,    SdoDataType.U64)  => true,
-                    (LogDataDefinitionType.F32,    SdoDataType.F32)  => true,
+                    (LogDataDefinitionType.Signed8,    SdoDataType.Signed8)    => true,
+                    (LogDataDefinitionType.Signed16,   SdoDataType.Signed16)   => true,
+                    (LogDataDefinitionType.Signed32,   SdoDataType.Signed32)   => true,
+                    (LogDataDefinitionType.Signed64,   SdoDataType.Signed64)   => true,
+                    (LogDataDefinitionType.Unsigned8,  SdoDataType.Unsigned8)  => true,
+                    (LogDataDefinitionType.Unsigned16, SdoDataType.Unsigned16) => true,
+                    (LogDataDefinitionType.Unsigned32, SdoDataType.Unsigned32) => true,
+                    (LogDataDefinitionType.Unsigned64, SdoDataType.Unsigned64) => true,
+                    (LogDataDefinitionType.Float32,    SdoDataType.Float32)    => true,
                     _ => false,
                 };
 
