@@ -29,10 +29,23 @@ public partial class HealthMonitorApp : Application
         DataTemplates.Add(new ViewLocator(Services));
     }
 
+    private IClassicDesktopStyleApplicationLifetime? _desktop;
+
     public override void OnFrameworkInitializationCompleted()
     {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop && Services is not null && Host is not null)
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
+            StartDesktop(desktop);
+        }
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    internal void StartDesktop(IClassicDesktopStyleApplicationLifetime desktop)
+    {
+        if (Services is not null && Host is not null)
+        {
+            _desktop = desktop;
             HostStartTask = Host.StartAsync();
 
             var settingsService = Services.GetRequiredService<IUserSettingsService>();
@@ -65,13 +78,11 @@ public partial class HealthMonitorApp : Application
             desktop.Exit += (_, _) => hostLifetime.StopApplication();
             hostLifetime.ApplicationStopping.Register(() => Dispatcher.UIThread.Post(Exit));
         }
-
-        base.OnFrameworkInitializationCompleted();
     }
 
     private void TrayShow_Click(object? sender, EventArgs e)
     {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: { } window })
+        if (_desktop?.MainWindow is { } window)
         {
             window.Show();
             window.Activate();
@@ -82,13 +93,13 @@ public partial class HealthMonitorApp : Application
 
     private void Exit()
     {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        if (_desktop is not null)
         {
-            if (desktop.MainWindow is MainWindowView window)
+            if (_desktop.MainWindow is MainWindowView window)
             {
                 window.CanClose = true;
             }
-            desktop.Shutdown();
+            _desktop.Shutdown();
         }
     }
 }
