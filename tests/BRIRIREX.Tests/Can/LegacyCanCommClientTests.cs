@@ -50,7 +50,8 @@ public class LegacyCanCommClientTests
     [Fact]
     public void OpenWithoutDictionaryFileFailsAndStaysClosed()
     {
-        Environment.SetEnvironmentVariable("CANCOMM_DICTIONARY", Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt"));
+        using var dictionary = new DictionaryFile("");
+        File.Delete(dictionary.Path);
         using var client = LegacyHostCollection.CreateClient();
 
         var error = Assert.Throws<QDCanException>(client.Open);
@@ -85,6 +86,9 @@ public sealed class DictionaryFile : IDisposable
 
     public DictionaryFile(string text)
     {
+        // A host left by a failed test would be reused by the next client, with the old file.
+        foreach (var host in LegacyHostCollection.RunningHosts())
+            host.Kill();
         File.WriteAllText(Path, text);
         Environment.SetEnvironmentVariable("CANCOMM_DICTIONARY", Path);
     }
