@@ -54,7 +54,7 @@ public static class HealthMonitorTestHost
     }
 
     /// <summary>
-    /// Waits, running the UI thread's jobs, until the condition holds.
+    /// Waits, running the UI thread's jobs when called on it, until the condition holds.
     /// </summary>
     public static async Task WaitUntil(Func<bool> condition, int timeoutMs = 15000)
     {
@@ -62,7 +62,8 @@ public static class HealthMonitorTestHost
         while (!condition())
         {
             Assert.True(DateTime.Now < end, "Timed out waiting for the condition.");
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            if (SynchronizationContext.Current is Avalonia.Threading.AvaloniaSynchronizationContext)
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
     }
