@@ -124,16 +124,9 @@ public class CompressorPageTests
 /// </summary>
 public class CompressorPageModelRulesTests
 {
-    private sealed class Monitor : ICompressorMonitor
-    {
-        public CompressorStatusSnapshot CompressorStatus { get; set; } = new();
-        public event EventHandler<CompressorStatusSnapshot>? CompressorDataUpdatedUnsafe;
-        public void Publish(CompressorStatusSnapshot snapshot) => CompressorDataUpdatedUnsafe?.Invoke(this, snapshot);
-    }
-
     private static readonly OperatingRange Range = new() { Minimum = 0, LowError = 5, LowWarning = 10, HighWarning = 20, HighError = 25, Maximum = 30 };
 
-    private static (CompressorPageModel Model, Monitor Monitor, UserAppSettings Settings) Create()
+    private static (CompressorPageModel Model, TestCompressorMonitor Monitor, UserAppSettings Settings) Create()
     {
         var ranges = new CompressorRanges
         {
@@ -148,14 +141,14 @@ public class CompressorPageModelRulesTests
                 SecondStageTempOperatingRange = Range
             },
         };
-        var monitor = new Monitor();
+        var monitor = new TestCompressorMonitor();
         var settingsService = new UserSettingsService(NullLogger<UserSettingsService>.Instance);
         var model = new CompressorPageModel(monitor, Options.Create(new CompressorMonitorSettings { SumitomoRanges = ranges }),
             settingsService, NullLogger<CompressorPageModel>.Instance);
         return (model, monitor, settingsService.Settings);
     }
 
-    private static void Publish(Monitor monitor, CompressorStatusSnapshot snapshot)
+    private static void Publish(TestCompressorMonitor monitor, CompressorStatusSnapshot snapshot)
     {
         monitor.Publish(snapshot);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();

@@ -24,7 +24,7 @@ public static class HealthMonitorTestHost
     /// </summary>
     [ModuleInitializer]
     internal static void UseTemporaryApplicationData() =>
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "BRIRIREX.Tests-" + Environment.ProcessId));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("BRIRIREX.Tests-").FullName);
 
     public static string UserSettingsFile => Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "HealthMonitor", "settings.json");
 
@@ -67,4 +67,14 @@ public static class HealthMonitorTestHost
             await Task.Delay(20);
         }
     }
+}
+
+/// <summary>
+/// Publishes the snapshots a test gives it, as the compressor monitor does each poll.
+/// </summary>
+public sealed class TestCompressorMonitor : ICompressorMonitor
+{
+    public CompressorStatusSnapshot CompressorStatus { get; set; } = new();
+    public event EventHandler<CompressorStatusSnapshot>? CompressorDataUpdatedUnsafe;
+    public void Publish(CompressorStatusSnapshot snapshot) => CompressorDataUpdatedUnsafe?.Invoke(this, snapshot);
 }
