@@ -93,5 +93,11 @@ public sealed class DictionaryFile : IDisposable
         Environment.SetEnvironmentVariable("CANCOMM_DICTIONARY", Path);
     }
 
+    /// <summary>
+    /// The shipped default dictionary: a Cryomech RTU compressor.
+    /// </summary>
+    public static DictionaryFile Default() =>
+        new(File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "cancomm-dictionary.txt")));
+
     public void Dispose() => File.Delete(Path);
 }

@@ -38,7 +38,7 @@ public class CompressorPageTests
     [AvaloniaFact]
     public async Task ShowsTheCompressorValuesRangesAndAlertsAsTheDeviceReportsThem()
     {
-        using var dictionary = new DictionaryFile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cancomm-dictionary.txt")));
+        using var dictionary = DictionaryFile.Default();
         using var host = Build(Directory.CreateTempSubdirectory().FullName);
         var page = host.Services.GetRequiredService<CompressorPageViewModel>();
         var main = host.Services.GetRequiredService<MainWindowViewModel>();
@@ -104,7 +104,7 @@ public class CompressorPageTests
         await host.StartAsync(TestContext.Current.CancellationToken);
         try
         {
-            await WaitUntil(() => page.HeliumTempPrimaryText == $"{TemperatureConvertFahrenheit(65.5):F1}° C");
+            await WaitUntil(() => page.HeliumTempPrimaryText == "18.6° C");
             settings.CryomechTemperatureUnits = TemperatureUnits.Celsius;
             await WaitUntil(() => page.HeliumTempPrimaryText == "65.5° C");
             Assert.Equal("21.0° C", page.WaterInTempPrimaryText);
@@ -115,8 +115,6 @@ public class CompressorPageTests
             await host.StopAsync(TestContext.Current.CancellationToken);
         }
     }
-
-    private static double TemperatureConvertFahrenheit(double fahrenheit) => (fahrenheit - 32) * 5 / 9;
 }
 
 /// <summary>

@@ -16,7 +16,7 @@ public class HealthMonitorAppTests
     [AvaloniaFact]
     public async Task StartsTheHostAndShowsTheMainWindowWithItsThreePages()
     {
-        using var dictionary = new DictionaryFile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cancomm-dictionary.txt")));
+        using var dictionary = DictionaryFile.Default();
         var logs = Directory.CreateTempSubdirectory().FullName;
         using var host = HealthMonitorTestHost.Build(logs);
         HealthMonitorApp.Services = host.Services;

@@ -24,7 +24,7 @@ public class BackgroundLoggingTests
     [Fact]
     public async Task LogsTheMappedSdosAndCompressorValuesEachInterval()
     {
-        using var dictionary = new DictionaryFile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cancomm-dictionary.txt")));
+        using var dictionary = DictionaryFile.Default();
         var logs = Directory.CreateTempSubdirectory().FullName;
         using var host = Build(logs);
         var logger = host.Services.GetRequiredService<IBackgroundLogger>();

@@ -19,7 +19,7 @@ public class SettingsPageTests
     [AvaloniaFact]
     public async Task ChangesAndKeepsThemeServiceHoursAndTemperatureUnits()
     {
-        using var dictionary = new DictionaryFile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cancomm-dictionary.txt")));
+        using var dictionary = DictionaryFile.Default();
         using var host = Build(Directory.CreateTempSubdirectory().FullName);
         var page = host.Services.GetRequiredService<SettingsPageViewModel>();
         var compressor = host.Services.GetRequiredService<CompressorPageViewModel>();
