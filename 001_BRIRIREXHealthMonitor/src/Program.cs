@@ -65,8 +65,8 @@ namespace BRIRIREX.HealthMonitor
          finally
          {
             // Runs even if the UI or host throws, so the host is always disposed.
-            host.Dispose();
             programLogger.LogInformation("Application End");
+            host.Dispose();
             Log.CloseAndFlush(); // flush final events
          }
       }

@@ -259,7 +259,7 @@ public sealed class LegacyCanCommClient : ICan
                     // failure, so the total can overrun by up to one attempt plus one delay: 10000
                     // + 2000 + 100 ms gives about 12100 ms.
                     using var attemptCancellation = new CancellationTokenSource(_connectAttemptTimeoutMs);
-                    candidate.ConnectAsync(IPAddress.Loopback, _port, attemptCancellation.Token).AsTask().GetAwaiter().GetResult();
+                    candidate.ConnectAsync(_host, _port, attemptCancellation.Token).AsTask().GetAwaiter().GetResult();
                     _tcp = candidate;
                     _logger.LogInformation("Connected");
                     break;
@@ -399,11 +399,11 @@ public sealed class LegacyCanCommClient : ICan
         finally
         {
             // This wakes any waiting sender with Faulted set, so it fails at once instead of
-            // waiting for the command timeout.
+            // waiting for the command timeout. A response already delivered stays delivered.
             lock (_sendLock)
             {
                 var pending = _pending;
-                if (pending != null)
+                if (pending != null && !pending.Ready.IsSet)
                 {
                     pending.Faulted = true;
                     pending.Ready.Set();
@@ -479,7 +479,9 @@ public sealed class LegacyCanCommClient : ICan
         if (!pending.Ready.Wait(_sendCommandTimeout))
         {
             _pending = null;
-            IsOpen = false;
+            // The late response would reach the next request on this connection, so the
+            // connection is dropped and the next Open connects anew.
+            ReleaseConnection();
             throw new QDCanNotOpenException("Send command timed out.");
         }
 
@@ -565,8 +567,9 @@ public sealed class LegacyCanCommClient : ICan
     {
         _logger.LogInformation("Closing");
 
-        // Without a connection Close returns here, so a host process is not stopped on this path.
-        if (_tcp == null)
+        // Without a connection Close returns here only when no host process is left to stop;
+        // otherwise the Close command fails below and the host is still stopped.
+        if (_tcp == null && _hostProcess == null)
         {
             _logger.LogInformation("TCP is already closed");
             return;

@@ -418,12 +418,13 @@ public class BinaryBackgroundLogger : IBackgroundLogger
     // SemaphoreSlim is not reentrant; the private helpers assume the lock is held and never take
     // it themselves.
     await _lock.WaitAsync(cancellationToken);
+    FrameToLog? frameToLog = null;
     try
     {
       // Validation runs before GenerateFrameToLog because that call updates LastLogged,
       // FramesSinceSync and LastLogFile; a rejected frame leaves the delta state untouched.
       ValidateFrameIds(frame);
-      var frameToLog = GenerateFrameToLog(frame);
+      frameToLog = GenerateFrameToLog(frame);
       await EnsureHeaderWrittenAsync(frameToLog.FileName, cancellationToken);
       // write to the log file
       string filePath = Path.Combine(LogsDirectory, frameToLog.FileName);
@@ -442,6 +443,12 @@ public class BinaryBackgroundLogger : IBackgroundLogger
         DeleteOldLogFiles(frame.TimeStamp, MaxMonths);
         _lastCleanupMonth = currentMonth;
       }
+    }
+    catch when (frameToLog != null)
+    {
+      // The delta state holds a frame that may not be written, so the next frame is a sync frame.
+      LastLogFile = string.Empty;
+      throw;
     }
     finally
     {
@@ -528,6 +535,13 @@ public class BinaryBackgroundLogger : IBackgroundLogger
             _lastCleanupMonth = currentMonth;
           }
         }
+      }
+      catch
+      {
+        // Buffered frames that were not written are in the delta state, so the next frame is a
+        // sync frame.
+        LastLogFile = string.Empty;
+        throw;
       }
       finally
       {

@@ -222,7 +222,8 @@ public class BinaryLogDataConverter
         int offset = 0;
 
         // Parse the definitions section starting after the preamble.
-        List<LogDataDefinition> definitions = new List<LogDataDefinition>(preamble.DefinitionsListCount);
+        // Each entry takes bytes, so the bytes bound the capacity whatever count the header declares.
+        List<LogDataDefinition> definitions = new List<LogDataDefinition>(Math.Min(preamble.DefinitionsListCount, bytesAfterPreamble.Length));
         for (int i = 0; i < preamble.DefinitionsListCount; i++)
         {
             // Each entry needs at least: id (2 bytes) + data type (1 byte) + name length (4 bytes).
@@ -245,7 +246,7 @@ public class BinaryLogDataConverter
             offset += sizeof(int);
 
             // The name is bounds-checked separately because its length comes from the data itself.
-            if (nameLength < 0 || offset + nameLength > bytesAfterPreamble.Length)
+            if (nameLength < 0 || nameLength > bytesAfterPreamble.Length - offset)
             {
                 throw new FormatException("File header definition name length is invalid or truncated.");
             }

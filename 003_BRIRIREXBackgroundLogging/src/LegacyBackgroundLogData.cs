@@ -21,7 +21,7 @@ public class LegacyBackgroundLogData
     /// Row timestamps are in seconds on the same scale as this value, which is paired with
     /// FileOpenTime.
     /// </summary>
-    public double FileOpenTimeStamp { get; set; }
+    public double FileOpenTimeStamp { get; set; } = double.NaN;
 
     public IReadOnlyList<string> Labels => _labels;
 
@@ -129,7 +129,9 @@ public class LegacyBackgroundLogData
                     }
                     else
                     {
-                        nums.Add(double.Parse(value));
+                        // A cell that is not a number is left to ConvertLineToDataFrame, which
+                        // drops the row.
+                        nums.Add(double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var num) ? num : 0.0);
                     }
                 }
 

@@ -126,6 +126,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
                 // Each cycle starts from an empty snapshot. If the type is neither 2 nor 3, this
                 // empty snapshot is what gets published.
                 CompressorStatusSnapshot data = new();
+                _readFailed = false;
                 if (_iCanService.IsOpen)
                 {
                     // Read values from the CAN device.
@@ -142,6 +143,10 @@ namespace BRIRIREX.HealthMonitor.Compressor
                         TemperatureUnits units = CryomechTemperatureUnits;
 
                         data = await GetCryomechSnapshotAsync(compressorType, status, errorCode, secondStageTemp, units, stoppingToken);
+                    }
+                    if (_readFailed)
+                    {
+                        data = data with { CommunicationError = true };
                     }
                 }
                 else
@@ -274,6 +279,12 @@ namespace BRIRIREX.HealthMonitor.Compressor
         /// </summary>
         private Dictionary<(byte, ushort, byte), string> _sdoLastErrorMessage = new();
 
+        /// <summary>
+        /// Set by a read that failed in the current cycle, so the cycle's snapshot is published as
+        /// a communication error instead of zeroed values.
+        /// </summary>
+        private bool _readFailed;
+
         private async Task<LogicalSdo> ReadSdo(LogicalSdo sdo, CancellationToken stoppingToken)
         {
             try
@@ -306,6 +317,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
                 // Zeroes the buffer so that a failed read does not carry over the previous cycle's
                 // value.
                 Array.Clear(sdo.Data);
+                _readFailed = true;
             }
 
             // Returns the same instance it was given. These LogicalSdo objects and their buffers

@@ -25,7 +25,8 @@ public class AutoScrollDataGridBehavior
     private static readonly Dictionary<DataGrid, INotifyCollectionChanged?> _subscribedCollections = new();
     /// <summary>
     /// Each handler delegate is kept per grid, because a lambda can only be removed from
-    /// CollectionChanged with the same instance. Both maps are static and hold the grids.
+    /// CollectionChanged with the same instance. Both maps are static and hold the grids while they
+    /// are subscribed.
     /// </summary>
     private static readonly Dictionary<DataGrid, NotifyCollectionChangedEventHandler> _collectionHandlers = new();
 
@@ -39,10 +40,34 @@ public class AutoScrollDataGridBehavior
 
     private static void OnAutoScrollChanged(DataGrid dataGrid, AvaloniaPropertyChangedEventArgs args)
     {
-        // Only a change to true subscribes.
-        if (args.NewValue is not true) return;
+        // A change to true subscribes, also again whenever the grid is shown; a change to false, or
+        // the grid leaving the visual tree, unsubscribes, so the static maps let go of the grid.
+        dataGrid.AttachedToVisualTree -= OnAttachedToVisualTree;
+        dataGrid.DetachedFromVisualTree -= OnDetachedFromVisualTree;
+        if (args.NewValue is not true)
+        {
+            Unsubscribe(dataGrid);
+            return;
+        }
 
+        dataGrid.AttachedToVisualTree += OnAttachedToVisualTree;
+        dataGrid.DetachedFromVisualTree += OnDetachedFromVisualTree;
         SubscribeToCollectionChanges(dataGrid);
+    }
+
+    private static void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e) =>
+        SubscribeToCollectionChanges(sender as DataGrid);
+
+    private static void OnDetachedFromVisualTree(object? sender, VisualTreeAttachmentEventArgs e) =>
+        Unsubscribe((DataGrid)sender!);
+
+    private static void Unsubscribe(DataGrid dataGrid)
+    {
+        if (_subscribedCollections.Remove(dataGrid, out var old) && old is not null
+            && _collectionHandlers.Remove(dataGrid, out var handler))
+        {
+            old.CollectionChanged -= handler;
+        }
     }
 
     /// <summary>

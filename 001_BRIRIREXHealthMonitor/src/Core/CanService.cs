@@ -226,7 +226,18 @@ public class CanService : IHostedService, ICanService, IDisposable
         }
 
         // NO... do the recovery
-        await _operationSemaphore.WaitAsync(cancellationToken);
+        try
+        {
+            await _operationSemaphore.WaitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            // Cancelled before the recovery began: the flag is reset so later requests still run.
+            await _isRecoveringSemaphore.WaitAsync();
+            _isRecovering = false;
+            _isRecoveringSemaphore.Release();
+            throw;
+        }
 
         // Check CAN adapter
         _logger.LogInformation("Opening CAN");
@@ -263,10 +274,8 @@ public class CanService : IHostedService, ICanService, IDisposable
             // there's still work do do with _operationSemaphore
             _operationSemaphore.Release();
 
-            if (failureMessage != null)
-            {
-                Status = failureMessage;
-            }
+            // A successful recovery clears the failure text of an earlier open or read.
+            Status = failureMessage ?? string.Empty;
         }
     }
 

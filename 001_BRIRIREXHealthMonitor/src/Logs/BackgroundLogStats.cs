@@ -58,7 +58,7 @@ namespace BRIRIREX.HealthMonitor.Logs
             OldestFrameTime = null;
             NewestFrameTime = null;
 
-            foreach (var frame in frames)
+            foreach (var frame in _frames)
             {
                 dataPoints += frame.Values.Count;
 

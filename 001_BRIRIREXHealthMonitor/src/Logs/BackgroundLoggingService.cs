@@ -245,6 +245,9 @@ namespace BRIRIREX.HealthMonitor.Logs
                                             kvp.Value.NodeId, kvp.Value.Index, kvp.Value.SubIndex, kvp.Value.Name, readResult.ErrorCode, readResult.Error.Description);
                                         _sdoLastCanopenErrorCode[kvp.Key] = readResult.ErrorCode;
                                     }
+                                    // An aborted read carries no current value, so the SDO is left
+                                    // out of this frame like a failed one.
+                                    continue;
                                 }
                                 else if (_sdoLastCanopenErrorCode.Remove(kvp.Key))
                                 {
@@ -446,11 +449,20 @@ namespace BRIRIREX.HealthMonitor.Logs
                         // is stored, so UI code must marshal to its own thread.
                         if (dataFrame.Values.Count > 0)
                         {
-                            // log frame
-                            await _backgroundLogger.LogFrameAsync(dataFrame, stoppingToken);
-                             
-                            // call the event for the frame logged
-                            FrameLoggedUnsafe?.Invoke(this, dataFrame);
+                            try
+                            {
+                                // log frame
+                                await _backgroundLogger.LogFrameAsync(dataFrame, stoppingToken);
+
+                                // call the event for the frame logged
+                                FrameLoggedUnsafe?.Invoke(this, dataFrame);
+                            }
+                            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+                            {
+                                // A failed store or handler loses this frame only; logging goes
+                                // on with the next cycle.
+                                _logger.LogError("Error logging frame: {ex}", ex.Message);
+                            }
                         }
                     }              
 

@@ -59,7 +59,7 @@ public sealed class LegacyBackgroundLogWriter
         await using var writer = new StreamWriter(fullPath, false, new UTF8Encoding(false));
         await writer.WriteLineAsync("[Header]");
         await writer.WriteLineAsync("TITLE, BRIRIREX Health Monitor export");
-        await writer.WriteLineAsync($"FILEOPENTIME, {FormatUnixSeconds(earliestTimestamp)}, {earliestTimestamp:M/d/yyyy}, {earliestTimestamp:h:mm:ss tt}");
+        await writer.WriteLineAsync(string.Create(CultureInfo.InvariantCulture, $"FILEOPENTIME, {FormatUnixSeconds(earliestTimestamp)}, {earliestTimestamp:M/d/yyyy}, {earliestTimestamp:h:mm:ss tt}"));
         await writer.WriteLineAsync("DATATYPE, TIME, 1");
         await writer.WriteLineAsync("[Data]");
         await writer.WriteLineAsync(BuildHeaderLine(columnIds, definitionNamesById));

@@ -191,8 +191,8 @@ public class LogsPageModel : ModelBase
             // Posting applies the result on the UI thread, whichever thread the await resumes on.
             Dispatcher.UIThread.Post(() =>
             {
-                // An empty store yields null, which clears OldestRecord.
-                OldestRecord = oldest?.Frame.TimeStamp;
+                // An empty store yields null, which keeps a time a live frame set meanwhile.
+                OldestRecord = oldest?.Frame.TimeStamp ?? OldestRecord;
             });
         }
         catch (Exception e)
@@ -208,7 +208,8 @@ public class LogsPageModel : ModelBase
             var frame = await _backgroundLogger.GetNewestStoredFrameAsync();
             Dispatcher.UIThread.Post(() =>
             {
-                NewestFrame = frame?.Frame;
+                // A live frame that arrived meanwhile is newer than the stored one.
+                NewestFrame ??= frame?.Frame;
             });
         }
         catch (Exception e)

@@ -183,8 +183,8 @@ public class LogsPageViewModel : ViewModelBase
         }
         else if (model.StoredDataSizeBytes < 1024f * 1024f)
         {
-            i = model.StoredDataSizeBytes/1024;
-            storedDataSize = i.ToString("0.0") + " KB";
+            float f = model.StoredDataSizeBytes / 1024f;
+            storedDataSize = f.ToString("0.0") + " KB";
         }
         else if (model.StoredDataSizeBytes < 1024f * 1024f * 1024f)
         {
@@ -194,8 +194,8 @@ public class LogsPageViewModel : ViewModelBase
         }
         else
         {
-            i = model.StoredDataSizeBytes / (1024 * 1024 * 1024);
-            storedDataSize = i.ToString("0.0") + " GB";
+            float f = model.StoredDataSizeBytes / (1024f * 1024f * 1024f);
+            storedDataSize = f.ToString("0.0") + " GB";
         }
         // log stats
         double daysOfLogs = span.TotalDays;

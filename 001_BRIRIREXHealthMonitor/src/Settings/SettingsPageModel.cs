@@ -48,7 +48,10 @@ public class SettingsPageModel : ModelBase
         }
     }
 
-    private ThemeOption _themeOption;
+    /// <summary>
+    /// Starts as System, the variant the App starts with, so a stored Light or Dark is applied.
+    /// </summary>
+    private ThemeOption _themeOption = ThemeOption.System;
     public ThemeOption Theme
     {
         get => _themeOption;
@@ -215,7 +218,8 @@ public class SettingsPageModel : ModelBase
                 UpdateTheme(_userAppSettings.Theme);
                 break;
             case nameof(UserAppSettings.LastCompressorServiceHours):
-                LastCompressorServiceHours = _userAppSettings.LastCompressorServiceHours;
+                // The settings object already holds the value, so only the notification is needed.
+                NotifyPropertyChanged(nameof(LastCompressorServiceHours));
                 break;
         }
     }

@@ -126,10 +126,10 @@ public class SettingsPageViewModel : ViewModelBase
     private void Model_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (_model is not null)
-            UpdateFromModel(_model);
+            UpdateFromModel(_model, e.PropertyName);
     }
 
-    private void UpdateFromModel(SettingsPageModel model)
+    private void UpdateFromModel(SettingsPageModel model, string? changedProperty = null)
     {
         VersionText = model.Version;
         // The prefix is added even when the metadata is empty.
@@ -138,9 +138,10 @@ public class SettingsPageViewModel : ViewModelBase
         // F1 gives one decimal place, so 4000 shows as "4000.0 hrs", using the current culture's
         // separator.
         LastCompressorServiceText = $"{model.LastCompressorServiceHours:F1} hrs";
-        // Every model notification, including compressor hour updates, resets this field to the
-        // saved value.
-        NewCompressorServiceHours = model.LastCompressorServiceHours;
+        // Only the first fill and a change of the saved hours reset this field, so an edit in
+        // progress survives compressor hour updates.
+        if (changedProperty is null or nameof(SettingsPageModel.LastCompressorServiceHours))
+            NewCompressorServiceHours = model.LastCompressorServiceHours;
         CompressorCurrentHoursText = $"{model.CompressorHours:F1} hrs";
         ShowCryomechTemperatureUnits = model.CompressorType == CompressorTypes.CryomechRTU;
         CryomechTemperatureUnits = TemperatureUnitOptions.First(o => o.Value == model.CryomechTemperatureUnits);

@@ -31,6 +31,12 @@ namespace BRIRIREX.HealthMonitor.Settings
         /// </summary>
         private readonly SemaphoreSlim _writeLock = new(1, 1);
 
+        /// <summary>
+        /// The newest serialized state. Every write takes it under the lock, so a write that runs
+        /// late never puts an older state over a newer one.
+        /// </summary>
+        private volatile string _latestJson = string.Empty;
+
         public UserSettingsService(ILogger<UserSettingsService> logger) 
         {
             _logger = logger;
@@ -59,15 +65,15 @@ namespace BRIRIREX.HealthMonitor.Settings
         public void Save()
         {
             // Serialized before waiting on the lock, so the file gets the state at the moment of
-            // the call.
-            var json = JsonSerializer.Serialize(m_settings, JsonOptions);
+            // the call, or a later one.
+            _latestJson = JsonSerializer.Serialize(m_settings, JsonOptions);
 
             _writeLock.Wait();
             try
             {
                 // Unlike SaveDeferred, write errors reach the caller. The finally block still
                 // releases the lock.
-                WriteToDisk(json);
+                WriteToDisk(_latestJson);
             }
             finally
             {
@@ -84,14 +90,14 @@ namespace BRIRIREX.HealthMonitor.Settings
             // Serialize on the calling thread to capture current state.
             // Capture the JSON string so the background task doesn't
             // read a partially mutated settings object.
-            var json = JsonSerializer.Serialize(m_settings, JsonOptions);
+            _latestJson = JsonSerializer.Serialize(m_settings, JsonOptions);
 
             _ = Task.Run(async () =>
             {
                 await _writeLock.WaitAsync();
                 try
                 {
-                    WriteToDisk(json);
+                    WriteToDisk(_latestJson);
                 }
                 catch (Exception e)
                 {

@@ -143,4 +143,20 @@ public sealed class BinaryBackgroundLoggerTests : IDisposable
         var stored = BinaryBackgroundLogger.ReadLogFile(Path.Combine(_directory, "HealthMonitorLog-2026-12.bin"));
         Assert.Equal([true, false], stored.FrameResults.Select(r => r.Frame!.IsSyncFrame));
     }
+
+    [Fact]
+    public async Task ABatchThatFailsLeavesNoDeltaAgainstItsUnwrittenFrames()
+    {
+        var logger = CreateLogger();
+        var t0 = new DateTime(2026, 12, 4);
+        var bad = Frame(t0.AddSeconds(2), 1, 2, 1f);
+        bad.Values.Add(new LogDataItem { Id = 99, Value = 1 });
+
+        await Assert.ThrowsAsync<UnknownLogDataIdException>(() => logger.LogFramesAsync([Frame(t0, 1, 1, 1f), Frame(t0.AddSeconds(1), 1, 2, 1f), bad]));
+        await logger.LogFrameAsync(Frame(t0.AddSeconds(3), 1, 2, 1f));
+
+        var frame = Assert.Single(Assert.Single(await logger.GetFramesAsync(t0, t0.AddHours(1))).Frames);
+        Assert.Equal(3, frame.Values.Count);
+        Assert.Equal((ushort)2, ValueOf(frame, 2));
+    }
 }

@@ -20,6 +20,7 @@ public class LegacyBackgroundLogDataTests
             "1000,1,20.5",
             "1002.5,,21",
             "1003,300,22",
+            "1004,1,warm",
         ]);
         LogDataDefinition[] definitions =
         [
@@ -32,7 +33,7 @@ public class LegacyBackgroundLogDataTests
 
         Assert.Equal(new DateTime(2026, 12, 1, 8, 0, 0), data.FileOpenTime);
         Assert.Equal(["Time (sec)", "Status", "Temperature"], data.Labels);
-        // The row whose Status does not fit a byte is dropped.
+        // The rows whose Status does not fit a byte or whose Temperature is no number are dropped.
         Assert.Equal(2, data.Frames.Count);
         Assert.Equal(new DateTime(2026, 12, 1, 8, 0, 2, 500), data.Frames[1].TimeStamp);
         Assert.Equal([new LogDataItem { Id = 1, Value = (byte)1 }, new LogDataItem { Id = 3, Value = 20.5f }], data.Frames[0].Values);

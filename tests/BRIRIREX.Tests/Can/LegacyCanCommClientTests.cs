@@ -60,6 +60,38 @@ public class LegacyCanCommClientTests
         Assert.Throws<QDCanNotOpenException>(() => client.ReadSdo(5, 0x6600, 4));
         client.Close();
     }
+
+    [Fact]
+    public void ConnectsToTheConfiguredHostAndStopsTheStartedHostWhenThatFails()
+    {
+        using var dictionary = DictionaryFile.Default();
+        // The legacy host listens on 127.0.0.1 alone; another loopback address refuses.
+        using var client = LegacyHostCollection.CreateClient(new() { Host = "127.0.0.2", ConnectTimeoutMs = 500 });
+
+        Assert.Throws<TimeoutException>(client.Open);
+        Assert.Single(LegacyHostCollection.RunningHosts());
+        client.Close();
+        Assert.Empty(LegacyHostCollection.RunningHosts());
+    }
+
+    [Fact]
+    public void AResponseAfterItsTimeoutReachesNoLaterRequest()
+    {
+        using var dictionary = new DictionaryFile("5 0x6600 0x02 i8 1\n5 0x6600 0x04 u8 3\n");
+        using var client = LegacyHostCollection.CreateClient(new() { SendCommandTimeoutMs = 500 });
+        client.Open();
+
+        dictionary.BlockReads();
+        Assert.Throws<QDCanNotOpenException>(() => client.ReadSdo(5, 0x6600, 4));
+        var unblock = Task.Run(() => { Thread.Sleep(300); dictionary.Unblock(); });
+        // The late answer to the timed-out read (3) is not taken for this one.
+        Assert.Throws<QDCanNotOpenException>(() => client.ReadSdo(5, 0x6600, 2));
+        unblock.Wait();
+
+        client.Open();
+        Assert.Equal(new byte[] { 1 }, client.ReadSdo(5, 0x6600, 2).Data);
+        client.Close();
+    }
 }
 
 [CollectionDefinition(Name, DisableParallelization = true)]
@@ -69,9 +101,12 @@ public class LegacyHostCollection
 
     public static string HostExe => Path.Combine(AppContext.BaseDirectory, "LegacyHost", "BRIRIREX.Can.LegacyHost");
 
-    public static LegacyCanCommClient CreateClient() => new(
-        NullLogger<LegacyCanCommClient>.Instance,
-        Options.Create(new LegacyCanCommClientSettings { HostExe = HostExe }));
+    public static LegacyCanCommClient CreateClient(LegacyCanCommClientSettings? settings = null)
+    {
+        settings ??= new();
+        settings.HostExe = HostExe;
+        return new(NullLogger<LegacyCanCommClient>.Instance, Options.Create(settings));
+    }
 
     public static System.Diagnostics.Process[] RunningHosts() =>
         System.Diagnostics.Process.GetProcessesByName("BRIRIREX.Can.LegacyHost");
@@ -100,4 +135,31 @@ public sealed class DictionaryFile : IDisposable
         new(File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "cancomm-dictionary.txt")));
 
     public void Dispose() => File.Delete(Path);
+
+    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+    private static extern int mkfifo(string path, uint mode);
+
+    /// <summary>
+    /// A named pipe in place of a file: whoever opens it waits for the other end.
+    /// </summary>
+    public static void MakeFifo(string path) => Assert.Equal(0, mkfifo(path, 0x1B6));
+
+    /// <summary>
+    /// The stand-in's next read waits, holding the host, until <see cref="Unblock"/>.
+    /// </summary>
+    public void BlockReads()
+    {
+        File.Move(Path, Path + ".kept");
+        MakeFifo(Path);
+    }
+
+    /// <summary>
+    /// The waiting read gets the file's text, and the file is a plain one again.
+    /// </summary>
+    public void Unblock()
+    {
+        using var fifo = new FileStream(Path, FileMode.Open, FileAccess.Write);
+        File.Move(Path + ".kept", Path, true);
+        fifo.Write(File.ReadAllBytes(Path));
+    }
 }

@@ -94,6 +94,29 @@ public class CompressorPageTests
         await host.StopAsync(TestContext.Current.CancellationToken);
     }
 
+    [Fact]
+    public async Task ReadsThatFailWhileTheBusIsOpenArePublishedAsCommunicationError()
+    {
+        using var dictionary = DictionaryFile.Default();
+        using var host = Build(Directory.CreateTempSubdirectory().FullName);
+        var monitor = host.Services.GetRequiredService<ICompressorMonitor>();
+        await host.StartAsync(TestContext.Current.CancellationToken);
+        await WaitUntil(() => monitor.CompressorStatus.Hours == 12500);
+
+        var snapshots = new List<CompressorStatusSnapshot>();
+        monitor.CompressorDataUpdatedUnsafe += (_, s) => { lock (snapshots) snapshots.Add(s); };
+        // The board stays open in the host while each read of the missing file fails.
+        File.Delete(dictionary.Path);
+        await Task.Delay(1500, TestContext.Current.CancellationToken);
+        await host.StopAsync(TestContext.Current.CancellationToken);
+
+        lock (snapshots)
+        {
+            Assert.Contains(snapshots, s => s.CommunicationError);
+            Assert.All(snapshots, s => Assert.True(s.CommunicationError || s.Hours == 12500));
+        }
+    }
+
     [AvaloniaFact]
     public async Task CryomechTemperaturesInCelsiusAreShownAsRead()
     {

@@ -61,3 +61,44 @@ public class HealthMonitorAppTests
         HealthMonitorApp.Host = null;
     }
 }
+
+public class AutoScrollDataGridBehaviorTests
+{
+    /// <summary>
+    /// Counts the collection handlers that AutoScrollDataGridBehavior keeps.
+    /// </summary>
+    private sealed class Rows : System.Collections.ObjectModel.ObservableCollection<int>
+    {
+        public int AutoScrollHandlers;
+
+        public override event System.Collections.Specialized.NotifyCollectionChangedEventHandler? CollectionChanged
+        {
+            add { AutoScrollHandlers += Counts(value); base.CollectionChanged += value; }
+            remove { AutoScrollHandlers -= Counts(value); base.CollectionChanged -= value; }
+        }
+
+        private static int Counts(Delegate? handler) =>
+            handler?.Method.DeclaringType?.FullName?.StartsWith(typeof(AutoScrollDataGridBehavior).FullName!) == true ? 1 : 0;
+    }
+
+    [AvaloniaFact]
+    public void FollowsTheGridOnlyWhileAutoScrollIsSetAndTheGridIsShown()
+    {
+        var rows = new Rows();
+        var grid = new Avalonia.Controls.DataGrid { ItemsSource = rows };
+        var window = new Avalonia.Controls.Window { Content = grid };
+        window.Show();
+
+        AutoScrollDataGridBehavior.SetAutoScroll(grid, true);
+        Assert.Equal(1, rows.AutoScrollHandlers);
+        AutoScrollDataGridBehavior.SetAutoScroll(grid, false);
+        Assert.Equal(0, rows.AutoScrollHandlers);
+
+        AutoScrollDataGridBehavior.SetAutoScroll(grid, true);
+        window.Content = null;
+        Assert.Equal(0, rows.AutoScrollHandlers);
+        window.Content = grid;
+        Assert.Equal(1, rows.AutoScrollHandlers);
+        window.Close();
+    }
+}

@@ -71,25 +71,71 @@ public class BackgroundLoggingTests
     }
 
     [Fact]
-    public async Task ACanOpenAbortIsLoggedOncePerCode()
+    public async Task ACanOpenAbortIsLoggedOncePerCodeAndLeftOutOfTheFrame()
     {
-        using var dictionary = new DictionaryFile("5 0x6600 0x04 u8 0\n");
+        using var dictionary = new DictionaryFile("5 0x6600 0x04 i8 -2\n");
         var canService = new CanService(NullLogger<CanService>.Instance, LegacyHostCollection.CreateClient());
         var log = new ListLogger<BackgroundLoggingService>();
-        var service = CreateService(canService, log, new SdoDataDefinitionMap
-        {
-            LogDefinitionId = 1,
-            SDO = new SdoDefinition("Second Stage Temp", 5, "6051", "06", SdoAccessType.ReadOnly, SdoDataType.Float32)
-        });
-        var frames = 0;
-        service.FrameLoggedUnsafe += (_, _) => frames++;
+        var service = CreateService(canService, log,
+            new SdoDataDefinitionMap { LogDefinitionId = 1, SDO = new SdoDefinition("Second Stage Temp", 5, "6051", "06", SdoAccessType.ReadOnly, SdoDataType.Float32) },
+            new SdoDataDefinitionMap { LogDefinitionId = 2, SDO = new SdoDefinition("Status", 5, "6600", "04", SdoAccessType.ReadOnly, SdoDataType.Signed8) });
+        var frames = new List<LogDataFrame>();
+        service.FrameLoggedUnsafe += (_, f) => { lock (frames) frames.Add(f); };
         await canService.StartAsync(TestContext.Current.CancellationToken);
         await service.StartAsync(TestContext.Current.CancellationToken);
-        await WaitUntil(() => frames >= 3);
+        await WaitUntil(() => { lock (frames) return frames.Count >= 3; });
         await service.StopAsync(TestContext.Current.CancellationToken);
         await canService.StopAsync(TestContext.Current.CancellationToken);
 
         Assert.Equal(1, log.Count(LogLevel.Warning, "reported CANopen error 0x06020000 - object does not exist in object directory"));
+        lock (frames)
+            Assert.All(frames, f => Assert.Equal([new LogDataItem { Id = 2, Value = (sbyte)-2 }], f.Values));
+    }
+
+    [Fact]
+    public async Task AFrameThatFailsToBeLoggedDoesNotStopLogging()
+    {
+        var sim = new CanStaticSim(Options.Create(new CanStaticSimSettings
+        {
+            SDOs = [new SdoDefinition("Temp", 5, "6051", "06", SdoAccessType.ReadOnly, SdoDataType.Float32)]
+        }));
+        var canService = new CanService(NullLogger<CanService>.Instance, sim);
+        var service = CreateService(canService, NullLogger<BackgroundLoggingService>.Instance,
+            new SdoDataDefinitionMap { LogDefinitionId = 1, SDO = new SdoDefinition("Temp", 5, "6051", "06", SdoAccessType.ReadOnly, SdoDataType.Float32) });
+        var frames = 0;
+        service.FrameLoggedUnsafe += (_, _) =>
+        {
+            if (Interlocked.Increment(ref frames) == 1)
+                throw new IOException("first frame fails");
+        };
+        await canService.StartAsync(TestContext.Current.CancellationToken);
+        await WaitUntil(() => canService.IsOpen);
+        await service.StartAsync(TestContext.Current.CancellationToken);
+
+        await WaitUntil(() => frames >= 3);
+        await service.StopAsync(TestContext.Current.CancellationToken);
+    }
+
+    [Fact]
+    public async Task ARecoveryCancelledWhileABusCallRunsLeavesLaterRecoveriesWorking()
+    {
+        using var dictionary = DictionaryFile.Default();
+        var log = new ListLogger<CanService>();
+        var canService = new CanService(log, LegacyHostCollection.CreateClient());
+        await canService.StartAsync(TestContext.Current.CancellationToken);
+        await WaitUntil(() => canService.IsOpen);
+
+        dictionary.BlockReads();
+        var read = Task.Run(() => canService.ReadSdoAsync(5, 0x6600, 4), TestContext.Current.CancellationToken);
+        await Task.Delay(200, TestContext.Current.CancellationToken);
+        using var cancel = new CancellationTokenSource(200);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => canService.RequestRecoveryAsync(cancel.Token));
+        dictionary.Unblock();
+        Assert.Equal(new byte[] { 3 }, (await read).Data);
+
+        await canService.RequestRecoveryAsync(TestContext.Current.CancellationToken);
+        Assert.Equal(1, log.Count(LogLevel.Information, "CAN opened successfully"));
+        await canService.StopAsync(TestContext.Current.CancellationToken);
     }
 
     private sealed class ClosedCompressor : ICompressorMonitor

@@ -59,6 +59,36 @@ public class SettingsPageTests
             File.Delete(UserSettingsFile);
         }
     }
+
+    [Fact]
+    public async Task ASaveIsNotOverwrittenByAnOlderDeferredOne()
+    {
+        var service = new UserSettingsService(NullLogger<UserSettingsService>.Instance);
+        Directory.CreateDirectory(Path.GetDirectoryName(UserSettingsFile)!);
+        File.Delete(UserSettingsFile);
+        // Each write waits until the test reads it, holding the write lock.
+        DictionaryFile.MakeFifo(UserSettingsFile);
+        try
+        {
+            service.SaveDeferred();
+            await Task.Delay(200, TestContext.Current.CancellationToken);
+            service.Settings.LastCompressorServiceHours = 1;
+            service.SaveDeferred();
+            await Task.Delay(200, TestContext.Current.CancellationToken);
+            service.Settings.LastCompressorServiceHours = 2;
+            // A blocking Save gets the lock before the waiting deferred save.
+            var save = Task.Run(service.Save, TestContext.Current.CancellationToken);
+            await Task.Delay(200, TestContext.Current.CancellationToken);
+
+            var written = Enumerable.Range(0, 3).Select(_ => File.ReadAllText(UserSettingsFile)).ToList();
+            await save;
+            Assert.Contains("\"LastCompressorServiceHours\": 2,", written[2]);
+        }
+        finally
+        {
+            File.Delete(UserSettingsFile);
+        }
+    }
 }
 
 public class SettingsPageRulesTests
@@ -79,8 +109,32 @@ public class SettingsPageRulesTests
         var model = Create("Purple", new TestCompressorMonitor(), log);
 
         Assert.Equal(1, log.Count(LogLevel.Error, "Unable to parse theme 'Purple'"));
-        Assert.Equal(ThemeOption.Light, model.Theme);
+        Assert.Equal(ThemeOption.System, model.Theme);
         Assert.Equal(variant, Application.Current.RequestedThemeVariant);
+    }
+
+    [AvaloniaFact]
+    public void AStoredLightThemeIsAppliedAtStart()
+    {
+        Application.Current!.RequestedThemeVariant = ThemeVariant.Default;
+
+        Create("Light", new TestCompressorMonitor(), NullLogger<SettingsPageModel>.Instance);
+
+        Assert.Equal(ThemeVariant.Light, Application.Current.RequestedThemeVariant);
+    }
+
+    [AvaloniaFact]
+    public void AnEditedServiceHourSurvivesCompressorUpdates()
+    {
+        var monitor = new TestCompressorMonitor();
+        var page = new SettingsPageViewModel(Create("System", monitor, NullLogger<SettingsPageModel>.Instance));
+
+        page.NewCompressorServiceHours = 4000;
+        monitor.Publish(new CompressorStatusSnapshot(compressorType: 3, hours: 5000));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("5000.0 hrs", page.CompressorCurrentHoursText);
+        Assert.Equal(4000, page.NewCompressorServiceHours);
     }
 
     [AvaloniaFact]

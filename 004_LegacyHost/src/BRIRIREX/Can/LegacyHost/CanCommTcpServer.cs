@@ -21,6 +21,11 @@ internal sealed class CanCommTcpServer(Microsoft.Extensions.Logging.ILogger<CanC
     /// Zero means the board is not open; every client sees and changes this same value.
     /// </summary>
     private ushort _boardHandle;
+    /// <summary>
+    /// Client tasks run concurrently, so Open, ReadSdo and Close take turns on the board handle and
+    /// the failure log under this lock.
+    /// </summary>
+    private readonly object _boardLock = new();
     private Microsoft.Extensions.Logging.ILogger<CanCommTcpServer> _logger = logger;
 
     protected override async Task ExecuteAsync(CancellationToken ct)
@@ -129,7 +134,7 @@ internal sealed class CanCommTcpServer(Microsoft.Extensions.Logging.ILogger<CanC
         _logger.LogInformation("Handling Open request");
         try
         {
-            Open();
+            lock (_boardLock) Open();
             writer.Write(CanCommProtocol.CmdOpen);
             writer.Write(CanCommProtocol.ResultOk);
             writer.Flush();
@@ -194,7 +199,9 @@ internal sealed class CanCommTcpServer(Microsoft.Extensions.Logging.ILogger<CanC
 
         try
         {
-            var (data, errorCode) = ReadSdo(nodeId, index, subIndex);
+            byte[] data;
+            uint errorCode;
+            lock (_boardLock) (data, errorCode) = ReadSdo(nodeId, index, subIndex);
 
             writer.Write(CanCommProtocol.CmdReadSdo);
             writer.Write(CanCommProtocol.ResultOk);
@@ -273,7 +280,7 @@ internal sealed class CanCommTcpServer(Microsoft.Extensions.Logging.ILogger<CanC
         _logger.LogInformation("Handling Close request");
         try
         {
-            Close();
+            lock (_boardLock) Close();
             writer.Write(CanCommProtocol.CmdClose);
             writer.Write(CanCommProtocol.ResultOk);
             writer.Flush();
