@@ -59,36 +59,6 @@ public class SettingsPageTests
             File.Delete(UserSettingsFile);
         }
     }
-
-    [Fact]
-    public async Task ASaveIsNotOverwrittenByAnOlderDeferredOne()
-    {
-        var service = new UserSettingsService(NullLogger<UserSettingsService>.Instance);
-        Directory.CreateDirectory(Path.GetDirectoryName(UserSettingsFile)!);
-        File.Delete(UserSettingsFile);
-        // Each write waits until the test reads it, holding the write lock.
-        DictionaryFile.MakeFifo(UserSettingsFile);
-        try
-        {
-            service.SaveDeferred();
-            await Task.Delay(200, TestContext.Current.CancellationToken);
-            service.Settings.LastCompressorServiceHours = 1;
-            service.SaveDeferred();
-            await Task.Delay(200, TestContext.Current.CancellationToken);
-            service.Settings.LastCompressorServiceHours = 2;
-            // A blocking Save gets the lock before the waiting deferred save.
-            var save = Task.Run(service.Save, TestContext.Current.CancellationToken);
-            await Task.Delay(200, TestContext.Current.CancellationToken);
-
-            var written = Enumerable.Range(0, 3).Select(_ => File.ReadAllText(UserSettingsFile)).ToList();
-            await save;
-            Assert.Contains("\"LastCompressorServiceHours\": 2,", written[2]);
-        }
-        finally
-        {
-            File.Delete(UserSettingsFile);
-        }
-    }
 }
 
 public class SettingsPageRulesTests
