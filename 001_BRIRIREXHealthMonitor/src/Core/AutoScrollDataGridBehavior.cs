@@ -56,7 +56,7 @@ public class AutoScrollDataGridBehavior
     }
 
     private static void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e) =>
-        SubscribeToCollectionChanges(sender as DataGrid);
+        SubscribeToCollectionChanges((DataGrid)sender!);
 
     private static void OnDetachedFromVisualTree(object? sender, VisualTreeAttachmentEventArgs e) =>
         Unsubscribe((DataGrid)sender!);
