@@ -304,7 +304,7 @@ public class BinaryBackgroundLogger : IBackgroundLogger
     Directory.CreateDirectory(LogsDirectory);
     // Written as format 1.0 with the current definitions; readers reject only a major version
     // above 1.
-    byte[] headerBytes = BinaryLogDataConverter.ToFileHeaderBytes(1, 0, _masterDefinitions);
+    byte[] headerBytes = BinaryLogDataConverter.ToFileHeaderBytes(BinaryLogDataConverter.CurrentFormatVersionMajor, BinaryLogDataConverter.CurrentFormatVersionMinor, _masterDefinitions);
     await using var fs = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.Read, bufferSize: 4096, useAsync: true);
     await fs.WriteAsync(headerBytes.AsMemory(), cancellationToken);
   }
@@ -887,7 +887,7 @@ public class BinaryBackgroundLogger : IBackgroundLogger
       return null;
     }
 
-    if (preamble.FormatVersionMajor > 1)
+    if (preamble.FormatVersionMajor > BinaryLogDataConverter.CurrentFormatVersionMajor)
     {
       throw new UnsupportedLogFormatVersionException(preamble.FormatVersionMajor, preamble.FormatVersionMinor, filePath);
     }
@@ -936,7 +936,7 @@ public class BinaryBackgroundLogger : IBackgroundLogger
     var preamble = BinaryLogDataConverter.ParseFileHeaderPreamble(fileBytes.AsSpan(0, BinaryLogDataConverter.FileHeaderPreambleSize));
     if (preamble.Magic == BinaryLogDataConverter.FileHeaderMagic)
     {
-      if (preamble.FormatVersionMajor > 1)
+      if (preamble.FormatVersionMajor > BinaryLogDataConverter.CurrentFormatVersionMajor)
       {
         throw new UnsupportedLogFormatVersionException(preamble.FormatVersionMajor, preamble.FormatVersionMinor, filePath);
       }

@@ -12,7 +12,7 @@ internal class Program
         var portOption = new Option<int>("--port")
         {
             Description = "TCP port the CAN comm server will listen on.",
-            DefaultValueFactory = (_) => 45320
+            DefaultValueFactory = (_) => CanCommTcpServer.DefaultPort
         };
         var rootCommand = new RootCommand("BRIRIREX CAN legacy host. Hosts CANcomm.dll for access over TCP.");
         rootCommand.Options.Add(portOption);

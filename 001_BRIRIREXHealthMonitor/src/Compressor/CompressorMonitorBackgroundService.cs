@@ -134,11 +134,11 @@ namespace BRIRIREX.HealthMonitor.Compressor
                     sbyte status = (await ReadSdo(_sdos.CompressorStatusSdo, stoppingToken)).GetData<sbyte>();
                     ushort errorCode = (await ReadSdo(_sdos.CompressorErrorCodeSdo, stoppingToken)).GetData<ushort>();
                     float secondStageTemp = (await ReadSdo(_sdos.SecondStageTempSdo, stoppingToken)).GetData<float>();
-                    if (compressorType == 2)
+                    if (compressorType == (byte)SumitomoVendorSpecificStatusBits.CompressorTypeSumitomo)
                     {
                         data = await GetSumitomoSnapshotAsync(compressorType, status, errorCode, secondStageTemp, stoppingToken);
                     }
-                    else if (compressorType == 3)
+                    else if (compressorType == (byte)CryomechRtuVendorSpecificStatusBits.CompressorTypeCryomechRtu)
                     {
                         TemperatureUnits units = CryomechTemperatureUnits;
 
@@ -248,7 +248,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
 
             return new CryomechRtuStatusSnapshot(
                 communicationError: false,
-                compressorType: 3,
+                compressorType: compressorType,
                 status: status,
                 errorCode: errorCode,
                 secondStageTemp: secondStageTemp,

@@ -199,9 +199,9 @@ public class SettingsPageModel : ModelBase
                 // Compressor codes 1–3 are known. Any other code shows as Unknown.
                 CompressorType = e.CompressorType switch
                 {
-                    1 => CompressorTypes.Cryomech,
-                    2 => CompressorTypes.Sumitomo,
-                    3 => CompressorTypes.CryomechRTU,
+                    (byte)CryomechVendorSpecificStatusBits.CompressorTypeCryomech => CompressorTypes.Cryomech,
+                    (byte)SumitomoVendorSpecificStatusBits.CompressorTypeSumitomo => CompressorTypes.Sumitomo,
+                    (byte)CryomechRtuVendorSpecificStatusBits.CompressorTypeCryomechRtu => CompressorTypes.CryomechRTU,
                     _ => CompressorTypes.Unknown,
                 };
             });

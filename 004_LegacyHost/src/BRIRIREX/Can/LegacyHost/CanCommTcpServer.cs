@@ -169,7 +169,7 @@ internal sealed class CanCommTcpServer(Microsoft.Extensions.Logging.ILogger<CanC
         }
 
         _logger.LogInformation("Initializing interface");
-        rc = CanCommNativeMethods.QD_InitInterface(_boardHandle, 0, 0);
+        rc = CanCommNativeMethods.QD_InitInterface(_boardHandle, CanCommNativeMethods.COP_k_BAUD_CIA, CanCommNativeMethods.COP_k_1000_KB);
         if (rc != CanCommReturnCode.R_OK.Value)
         {
             var returnCode = CanCommReturnCode.FromShort(rc);
@@ -232,7 +232,7 @@ internal sealed class CanCommTcpServer(Microsoft.Extensions.Logging.ILogger<CanC
         byte[] errorCodeData = new byte[4];
 
         _logger.LogDebug("Calling QD_ReadSDO");
-        var rc = CanCommNativeMethods.QD_ReadSDO(_boardHandle, nodeId, 1, index, subIndex, ref length, data, errorCodeData);
+        var rc = CanCommNativeMethods.QD_ReadSDO(_boardHandle, nodeId, CanCommNativeMethods.CC_SDO_Num, index, subIndex, ref length, data, errorCodeData);
         // Decoded in the machine's byte order.
         uint errorCode = BitConverter.ToUInt32(errorCodeData);
         if (rc != CanCommReturnCode.R_OK.Value)
