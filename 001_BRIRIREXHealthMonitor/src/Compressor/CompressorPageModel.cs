@@ -475,9 +475,9 @@ namespace BRIRIREX.HealthMonitor.Compressor
             // gets the default all-zero ranges below.
             CompressorType = data.CompressorType switch
             {
-                var cryomechType when cryomechType == (byte)CryomechVendorSpecificStatusBits.CompressorTypeCryomech => CompressorTypes.Cryomech,
-                var sumitomoType when sumitomoType == (byte)SumitomoVendorSpecificStatusBits.CompressorTypeSumitomo => CompressorTypes.Sumitomo,
-                var cryomechRtu when cryomechRtu == (byte)CryomechRtuVendorSpecificStatusBits.CompressorTypeCryomechRtu => CompressorTypes.CryomechRTU,
+                (byte)CryomechVendorSpecificStatusBits.CompressorTypeCryomech => CompressorTypes.Cryomech,
+                (byte)SumitomoVendorSpecificStatusBits.CompressorTypeSumitomo => CompressorTypes.Sumitomo,
+                (byte)CryomechRtuVendorSpecificStatusBits.CompressorTypeCryomechRtu => CompressorTypes.CryomechRTU,
                 _ => CompressorTypes.Unknown
             };
             // Status is compared as a whole value, not bit by bit. CompressorRunningAndError sets
