@@ -169,18 +169,17 @@ public sealed class LegacyCanCommClient : ICan
                         return;
                     }
 
-                    var fullHostExePathLogRef = ResolveHostExePath(_hostExePath);
-                    _logger.LogInformation("Starting host exe {path}", fullHostExePathLogRef);
+                    _logger.LogInformation("Starting host exe {path}", fullHostExePath);
                     var startInfo = new ProcessStartInfo
                     {
-                        FileName = fullHostExePathLogRef,
+                        FileName = fullHostExePath,
                         UseShellExecute = false,
                         CreateNoWindow = true,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
                         // Run the host from its own folder so relative resources and
                         // native dependencies are resolved next to the executable.
-                        WorkingDirectory = Path.GetDirectoryName(fullHostExePathLogRef)!
+                        WorkingDirectory = Path.GetDirectoryName(fullHostExePath)!
                     };
 
                     var process = new Process

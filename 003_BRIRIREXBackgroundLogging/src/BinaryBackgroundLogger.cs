@@ -621,7 +621,7 @@ public class BinaryBackgroundLogger : IBackgroundLogger
             continue;
           }
 
-          return new LogFrameReadResult((LogDataFrame)binaryFrame, fileResult.Header!.Definitions);
+          return new LogFrameReadResult(binaryFrame, fileResult.Header!.Definitions);
         }
 
         return null;

@@ -113,8 +113,7 @@ public class LegacyBackgroundLogData
             {
                 // The first line after "[Data]" holds the labels by column position. Column 0 is
                 // the timestamp, and its label is never looked up.
-                var line2 = line.Split(',');
-                backgroundLogData._labels.AddRange(line2);
+                backgroundLogData._labels.AddRange(line.Split(','));
                 stage3Done = true;
             }
             else

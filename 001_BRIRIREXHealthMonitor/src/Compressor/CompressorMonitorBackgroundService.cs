@@ -140,9 +140,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
                     }
                     else if (compressorType == (byte)CryomechRtuVendorSpecificStatusBits.CompressorTypeCryomechRtu)
                     {
-                        TemperatureUnits units = CryomechTemperatureUnits;
-
-                        data = await GetCryomechSnapshotAsync(compressorType, status, errorCode, secondStageTemp, units, stoppingToken);
+                        data = await GetCryomechSnapshotAsync(compressorType, status, errorCode, secondStageTemp, CryomechTemperatureUnits, stoppingToken);
                     }
                     if (_readFailed)
                     {
@@ -215,8 +213,6 @@ namespace BRIRIREX.HealthMonitor.Compressor
 
         private async Task<CryomechRtuStatusSnapshot> GetCryomechSnapshotAsync(byte compressorType, sbyte status, ushort errorCode, float secondStageTemp, TemperatureUnits units, CancellationToken stoppingToken)
         {
-            var tunits = CryomechTemperatureUnits;
-        
             var enableDisable = (await ReadSdo(_sdos.CryomechRtuSdos.EnableDisableSdo, stoppingToken)).GetData<short>();
             var operatingState = (await ReadSdo(_sdos.CryomechRtuSdos.OperatingStateSdo, stoppingToken)).GetData<short>();
             var compressorRunning = (await ReadSdo(_sdos.CryomechRtuSdos.CompressorRunningSdo, stoppingToken)).GetData<short>();
@@ -225,16 +221,16 @@ namespace BRIRIREX.HealthMonitor.Compressor
             // When the controller reports Fahrenheit, each temperature is converted to Celsius and
             // narrowed to float; for example, 212 °F becomes 100 °C. Each branch reads the SDO
             // itself, so only one read goes out per temperature.
-            var coolantInTemp = tunits == TemperatureUnits.Fahrenheit
+            var coolantInTemp = units == TemperatureUnits.Fahrenheit
                 ? Convert.ToSingle(Core.TemperatureConvert.FahrenheitToCelsius((await ReadSdo(_sdos.CryomechRtuSdos.CoolantInTempSdo, stoppingToken)).GetData<float>()))
                 : (await ReadSdo(_sdos.CryomechRtuSdos.CoolantInTempSdo, stoppingToken)).GetData<float>();
-            var coolantOutTemp = tunits == TemperatureUnits.Fahrenheit
+            var coolantOutTemp = units == TemperatureUnits.Fahrenheit
                  ? Convert.ToSingle(Core.TemperatureConvert.FahrenheitToCelsius((await ReadSdo(_sdos.CryomechRtuSdos.CoolantOutTempSdo, stoppingToken)).GetData<float>()))
                  : (await ReadSdo(_sdos.CryomechRtuSdos.CoolantOutTempSdo, stoppingToken)).GetData<float>();
-            var oilTemp = tunits == TemperatureUnits.Fahrenheit
+            var oilTemp = units == TemperatureUnits.Fahrenheit
                  ? Convert.ToSingle(Core.TemperatureConvert.FahrenheitToCelsius((await ReadSdo(_sdos.CryomechRtuSdos.OilTempSdo, stoppingToken)).GetData<float>()))
                  : (await ReadSdo(_sdos.CryomechRtuSdos.OilTempSdo, stoppingToken)).GetData<float>();
-            var heliumTemp = tunits == TemperatureUnits.Fahrenheit
+            var heliumTemp = units == TemperatureUnits.Fahrenheit
                  ? Convert.ToSingle(Core.TemperatureConvert.FahrenheitToCelsius((await ReadSdo(_sdos.CryomechRtuSdos.HeliumTempSdo, stoppingToken)).GetData<float>()))
                  : (await ReadSdo(_sdos.CryomechRtuSdos.HeliumTempSdo, stoppingToken)).GetData<float>();
             var lowPressure = (await ReadSdo(_sdos.CryomechRtuSdos.LowPressureSdo, stoppingToken)).GetData<float>();
@@ -289,7 +285,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
         {
             try
             {
-                var sdoResp = await _iCanService.ReadSdoAsync((byte)sdo.NodeId, sdo.Index, sdo.SubIndex, stoppingToken);
+                var sdoResp = await _iCanService.ReadSdoAsync(sdo.NodeId, sdo.Index, sdo.SubIndex, stoppingToken);
                 // The response is copied into the SDO's own buffer. A response longer than that
                 // buffer makes Array.Copy throw, which lands in the catch below as a read error.
                 sdo.DataLength = (ushort)sdoResp.Data.Length;

@@ -34,7 +34,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
     public class CryomechRtuSdoDefinitions
     {
         /// <summary>
-        /// Node 5 is used for every entry, and ReadSdo casts the node ID to byte.
+        /// Node 5 is used for every entry.
         /// </summary>
         public SdoDefinition EnableDisableSdo { get; set; } = new("Enable/Disable", 5, "0x6900", "0x01", SdoAccessType.ReadOnly, SdoDataType.Signed16);
         public SdoDefinition OperatingStateSdo { get; set; } = new("Operating State", 5, "0x6900", "0x02", SdoAccessType.ReadOnly, SdoDataType.Signed16);

@@ -117,7 +117,7 @@ public sealed class LegacyBackgroundLogWriter
 
         // The relative time is written with at most three decimals in invariant culture, so 90 ms
         // after the first frame becomes "0.09".
-        List<string> cells = ["" + (frame.TimeStamp - earliestTimestamp).TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture)];
+        List<string> cells = [(frame.TimeStamp - earliestTimestamp).TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture)];
         foreach (var id in columnIds)
         {
             cells.Add(valuesById.TryGetValue(id, out var value)

@@ -263,16 +263,15 @@ internal sealed class CanCommTcpServer(Microsoft.Extensions.Logging.ILogger<CanC
             throw new QDCanException($"Return code 0x{returnCode.Value:X8} \"{returnCode.Description}\": Error code 0x{errorCode:X8}");
         }
 
-        var lastKey = (nodeId, index, subIndex);
         // Remove returns true only after a logged failure, so recovery is logged once per failure
         // run.
-        if (_sdoLastErrorMessage.Remove(lastKey))
+        if (_sdoLastErrorMessage.Remove((nodeId, index, subIndex)))
         {
             _logger.LogInformation("SDO recovered: Node {nodeId}, Index 0x{index:X4}, SubIndex {subIndex}", nodeId, index, subIndex);
         }
 
         _logger.LogDebug("Read {length} bytes: {@data}, CANopen error code: 0x{errorCode:X8}", length, data, errorCode);
-        return (data[0..(int)length], errorCode);
+        return (data[0..length], errorCode);
     }
 
     private void HandleClose(BinaryWriter writer)
