@@ -45,7 +45,8 @@ namespace BRIRIREX.HealthMonitor
       {
          get => _logsInfoBadgeIsCritical;
          set => SetProperty(ref _logsInfoBadgeIsCritical, value);
-      }      public bool LogsInfoBadgeIsCaution
+      }
+      public bool LogsInfoBadgeIsCaution
       {
          get => _logsInfoBadgeIsCaution;
          set => SetProperty(ref _logsInfoBadgeIsCaution, value);

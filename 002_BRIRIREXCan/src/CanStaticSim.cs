@@ -16,9 +16,9 @@ public class CanStaticSim : ICan
         _sdoList = [];
         // Any data type without a test value throws here, so a bad configuration fails at
         // construction rather than on the first read.
-        foreach (var sdoSettins in settings.Value.SDOs)
+        foreach (var sdoSettings in settings.Value.SDOs)
         {
-            var sdo = LogicalSdo.FromSdoSetting(sdoSettins);
+            var sdo = LogicalSdo.FromSdoSetting(sdoSettings);
             switch (sdo.DataType)
             {
                 case SdoDataType.Unsigned8:

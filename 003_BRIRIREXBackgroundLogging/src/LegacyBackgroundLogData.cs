@@ -80,19 +80,19 @@ public class LegacyBackgroundLogData
                     {
                         var dateString = match.Groups["date"].Value.Trim();
                         var timestampString = match.Groups["timestamp"].Value.Trim();
-                        if (Double.TryParse(timestampString, NumberStyles.Float, CultureInfo.InvariantCulture, out var _fileOpenTimeStamp))
+                        if (Double.TryParse(timestampString, NumberStyles.Float, CultureInfo.InvariantCulture, out var fileOpenTimeStamp))
                         {
-                            backgroundLogData.FileOpenTimeStamp = _fileOpenTimeStamp;
+                            backgroundLogData.FileOpenTimeStamp = fileOpenTimeStamp;
                         }
                         // The date is tried with en-US first and then with the current culture. If
                         // both fail, FileOpenTime keeps its default.
-                        if (DateTime.TryParse(dateString, new CultureInfo("en-US"), DateTimeStyles.None, out var _fileOpenTime))
+                        if (DateTime.TryParse(dateString, new CultureInfo("en-US"), DateTimeStyles.None, out var fileOpenTime))
                         {
-                            backgroundLogData.FileOpenTime = _fileOpenTime;
+                            backgroundLogData.FileOpenTime = fileOpenTime;
                         }
-                        else if (DateTime.TryParse(dateString, out _fileOpenTime))
+                        else if (DateTime.TryParse(dateString, out fileOpenTime))
                         {
-                            backgroundLogData.FileOpenTime = _fileOpenTime;
+                            backgroundLogData.FileOpenTime = fileOpenTime;
                         }
                     }
                     // This stage ends even when the regex fails, so a malformed FILEOPENTIME line

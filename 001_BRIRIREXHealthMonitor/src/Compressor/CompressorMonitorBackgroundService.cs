@@ -17,7 +17,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
     {
         private readonly ILogger<CompressorMonitorBackgroundService> _logger;
 
-        private ICanService _iCanService;
+        private ICanService _canService;
         private UserAppSettings _userAppSettings;
         private CompressorMonitorSdos _sdos;
         /// <summary>
@@ -97,7 +97,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
         {
             _logger = logger;
 
-            _iCanService = canService;
+            _canService = canService;
             _sdos = new CompressorMonitorSdos(settings.Value);
             _intervalMs = settings.Value.UpdateIntervalMs;
             _userAppSettings = userSettingsService.Settings;
@@ -127,7 +127,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
                 // empty snapshot is what gets published.
                 CompressorStatusSnapshot data = new();
                 _readFailed = false;
-                if (_iCanService.IsOpen)
+                if (_canService.IsOpen)
                 {
                     // Read values from the CAN device.
                     byte compressorType = (await ReadSdo(_sdos.CompressorTypeSdo, stoppingToken)).GetData<byte>();
@@ -285,7 +285,7 @@ namespace BRIRIREX.HealthMonitor.Compressor
         {
             try
             {
-                var sdoResp = await _iCanService.ReadSdoAsync(sdo.NodeId, sdo.Index, sdo.SubIndex, stoppingToken);
+                var sdoResp = await _canService.ReadSdoAsync(sdo.NodeId, sdo.Index, sdo.SubIndex, stoppingToken);
                 // The response is copied into the SDO's own buffer. A response longer than that
                 // buffer makes Array.Copy throw, which lands in the catch below as a read error.
                 sdo.DataLength = (ushort)sdoResp.Data.Length;

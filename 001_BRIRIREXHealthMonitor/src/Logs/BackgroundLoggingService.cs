@@ -22,7 +22,7 @@ namespace BRIRIREX.HealthMonitor.Logs
         /// <summary>
         /// The service providing access to CAN communication. This is used to read SDOs and check CAN status.
         /// </summary>
-        private ICanService _iCanService;
+        private ICanService _canService;
         /// <summary>
         /// The logger for this service, used to log information, warnings, and errors related to the background logging process.
         /// </summary>
@@ -82,7 +82,7 @@ namespace BRIRIREX.HealthMonitor.Logs
         /// </summary>
         public BackgroundLoggingService(ICanService canService, ILogger<BackgroundLoggingService> logger, IBackgroundLogger backgroundLogger, IOptions<BackgroundLoggingServiceSettings> settings, ICompressorMonitor compressorMonitor)
         {
-            _iCanService = canService;
+            _canService = canService;
             _logger = logger;
             _backgroundLogger = backgroundLogger;
             _compressorMonitor = compressorMonitor;
@@ -187,16 +187,16 @@ namespace BRIRIREX.HealthMonitor.Logs
                 while (stoppingToken.IsCancellationRequested == false)
                 {
                     // check if can recovery is needed
-                    if(_iCanService.IsOpen == false)
+                    if(_canService.IsOpen == false)
                     {
                         _logger.LogWarning("CAN is closed, requesting recovery.");
                         // Recovery honours the stopping token. Cancellation here lands in the
                         // outer catch and ends the loop.
-                        await _iCanService.RequestRecoveryAsync(stoppingToken);
+                        await _canService.RequestRecoveryAsync(stoppingToken);
                     }
 
                     // check if can is open after attempted recovery
-                    if (_iCanService.IsOpen == false)
+                    if (_canService.IsOpen == false)
                     {
                         // No frame is built in this cycle, so compressor values are not logged
                         // either while CAN stays closed, even though they do not come from CAN.
@@ -218,7 +218,7 @@ namespace BRIRIREX.HealthMonitor.Logs
                             {
                                 _logger.LogDebug("Reading SDO {@sdo}", kvp.Value);
 
-                                var readResult = await _iCanService.ReadSdoAsync(kvp.Value.NodeId, kvp.Value.Index, kvp.Value.SubIndex, stoppingToken);
+                                var readResult = await _canService.ReadSdoAsync(kvp.Value.NodeId, kvp.Value.Index, kvp.Value.SubIndex, stoppingToken);
 
                                 // Update the cached byte data with the SDO's current bytes.
                                 kvp.Value.DataLength = (ushort)readResult.Data.Length;

@@ -195,7 +195,7 @@ internal sealed class CanCommTcpServer(Microsoft.Extensions.Logging.ILogger<CanC
         var index = reader.ReadUInt16();
         var subIndex = reader.ReadByte();
 
-        _logger.LogDebug("Handling ReadSdo, Node {nodeId}, Index {index}, SubIndex {subInde}", nodeId, index, subIndex);
+        _logger.LogDebug("Handling ReadSdo, Node {nodeId}, Index {index}, SubIndex {subIndex}", nodeId, index, subIndex);
 
         try
         {
