@@ -155,11 +155,11 @@ namespace BRIRIREX.HealthMonitor.Logs
 
                 // check if the log definition ID is used by the compressor data definitions as their data is handled separately, 
                 // so we don't want to allow mapping an SDO to the same log definition ID as the compressor data
-                var compressorId = _compressorDataDefinitions.GetAllIds();
+                var compressorIds = _compressorDataDefinitions.GetAllIds();
                 // The IDs of both compressor models are reserved, whichever compressor is
                 // connected. Unset compressor IDs default to 0, so with an incomplete compressor
                 // section an SDO mapped to definition 0 is rejected here.
-                if (compressorId.Contains(map.LogDefinitionId))
+                if (compressorIds.Contains(map.LogDefinitionId))
                 {
                     _logger.LogError($"LogDefinitionId {map.LogDefinitionId} is mapped to compressor data and cannot be mapped to an SDO. {map}");
                     continue;

@@ -141,10 +141,10 @@ namespace BRIRIREX.HealthMonitor.Logs
         /// </summary>
         public async Task<LogDataSegment> GetFramesAsync(DateTime startTime, DateTime endTime, CancellationToken cancellationToken = default)
         {
-            var spread = await _backgroundLogger.GetFramesAsync(startTime, endTime, cancellationToken);
+            var segments = await _backgroundLogger.GetFramesAsync(startTime, endTime, cancellationToken);
             // The stored result is combined into one LogDataSegment, whose Frames and Definitions
             // the methods below use.
-            return LogDataSegmentMerger.Merge(spread);
+            return LogDataSegmentMerger.Merge(segments);
         }
 
         /// <summary>

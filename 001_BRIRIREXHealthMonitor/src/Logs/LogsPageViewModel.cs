@@ -172,14 +172,12 @@ public class LogsPageViewModel : ViewModelBase
         // The span ends at the newest frame's timestamp, but the secondary text shows today's date
         // as the end of the range.
         TimeSpan span = model.NewestFrame.TimeStamp - oldestDate;
-        long i;
         // Stored data size
         string storedDataSize = string.Empty;
         // Units step by powers of 1024.
         if (model.StoredDataSizeBytes < 1024)
         {
-            i = model.StoredDataSizeBytes;
-            storedDataSize = i.ToString() + " bytes";
+            storedDataSize = model.StoredDataSizeBytes.ToString() + " bytes";
         }
         else if (model.StoredDataSizeBytes < 1024f * 1024f)
         {
