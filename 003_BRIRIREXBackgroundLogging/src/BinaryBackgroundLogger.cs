@@ -480,73 +480,71 @@ public class BinaryBackgroundLogger : IBackgroundLogger
   /// </summary>
   public async Task LogFramesAsync(IEnumerable<LogDataFrame> frames, CancellationToken cancellationToken = default)
   {
+    await _lock.WaitAsync(cancellationToken);
+    try
     {
-      await _lock.WaitAsync(cancellationToken);
-      try
+      var currentFile = string.Empty;
+      var bufferedFrames = new List<BinaryDataFrame>();
+      DateTime lastTimestamp = default;
+
+      foreach (var frame in frames)
       {
-        var currentFile = string.Empty;
-        var bufferedFrames = new List<BinaryDataFrame>();
-        DateTime lastTimestamp = default;
+        cancellationToken.ThrowIfCancellationRequested();
 
-        foreach (var frame in frames)
+        ValidateFrameIds(frame);
+
+        var frameToLog = GenerateFrameToLog(frame);
+        lastTimestamp = frameToLog.Frame.TimeStamp;
+
+        if (string.IsNullOrEmpty(currentFile))
         {
-          cancellationToken.ThrowIfCancellationRequested();
+          currentFile = frameToLog.FileName;
+        }
 
-          ValidateFrameIds(frame);
-
-          var frameToLog = GenerateFrameToLog(frame);
-          lastTimestamp = frameToLog.Frame.TimeStamp;
-
-          if (string.IsNullOrEmpty(currentFile))
+        // After the first frame bufferedFrames always holds at least one frame, so a change of
+        // file name flushes the batch to the old file before buffering for the new one.
+        if (frameToLog.FileName != currentFile)
+        {
+          // rolled over to a new file, write the buffered frames to the old file
+          if (bufferedFrames.Count > 0)
           {
+            await WriteFramesAsync(currentFile, bufferedFrames, cancellationToken);
+            bufferedFrames.Clear();
             currentFile = frameToLog.FileName;
           }
-
-          // After the first frame bufferedFrames always holds at least one frame, so a change of
-          // file name flushes the batch to the old file before buffering for the new one.
-          if (frameToLog.FileName != currentFile)
-          {
-            // rolled over to a new file, write the buffered frames to the old file
-            if (bufferedFrames.Count > 0)
-            {
-              await WriteFramesAsync(currentFile, bufferedFrames, cancellationToken);
-              bufferedFrames.Clear();
-              currentFile = frameToLog.FileName;
-            }
-          }
-
-          bufferedFrames.Add(frameToLog.Frame);
         }
 
-        if (bufferedFrames.Count > 0)
-        {
-          // write the remaining buffered frames
-          await WriteFramesAsync(currentFile, bufferedFrames, cancellationToken);
-        }
-
-        // lastTimestamp stays default only when frames was empty; then nothing was written and
-        // cleanup is skipped.
-        if (lastTimestamp != default)
-        {
-          var currentMonth = lastTimestamp.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
-          if (currentMonth != _lastCleanupMonth)
-          {
-            DeleteOldLogFiles(lastTimestamp, MaxMonths);
-            _lastCleanupMonth = currentMonth;
-          }
-        }
+        bufferedFrames.Add(frameToLog.Frame);
       }
-      catch
+
+      if (bufferedFrames.Count > 0)
       {
-        // Buffered frames that were not written are in the delta state, so the next frame is a
-        // sync frame.
-        LastLogFile = string.Empty;
-        throw;
+        // write the remaining buffered frames
+        await WriteFramesAsync(currentFile, bufferedFrames, cancellationToken);
       }
-      finally
+
+      // lastTimestamp stays default only when frames was empty; then nothing was written and
+      // cleanup is skipped.
+      if (lastTimestamp != default)
       {
-        _lock.Release();
+        var currentMonth = lastTimestamp.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+        if (currentMonth != _lastCleanupMonth)
+        {
+          DeleteOldLogFiles(lastTimestamp, MaxMonths);
+          _lastCleanupMonth = currentMonth;
+        }
       }
+    }
+    catch
+    {
+      // Buffered frames that were not written are in the delta state, so the next frame is a
+      // sync frame.
+      LastLogFile = string.Empty;
+      throw;
+    }
+    finally
+    {
+      _lock.Release();
     }
   }
 
