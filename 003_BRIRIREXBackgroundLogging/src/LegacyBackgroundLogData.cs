@@ -118,22 +118,6 @@ public class LegacyBackgroundLogData
             }
             else
             {
-                var values = line.Split(",");
-                var nums = new List<double>();
-                foreach (var value in values)
-                {
-                    if (value.Length == 0)
-                    {
-                        nums.Add(0.0);
-                    }
-                    else
-                    {
-                        // A cell that is not a number is left to ConvertLineToDataFrame, which
-                        // drops the row.
-                        nums.Add(double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var num) ? num : 0.0);
-                    }
-                }
-
                 // When a row returns null, it is logged and dropped while reading continues. An
                 // unknown label throws out of ParseFile instead.
                 var dataFrame = ConvertLineToDataFrame(line, backgroundLogData.FileOpenTime, backgroundLogData.FileOpenTimeStamp, backgroundLogData.Labels, dataDefinitions, logger);
